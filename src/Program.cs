@@ -64,7 +64,7 @@ namespace dcjhelper
            return Path.Combine(exePath, s);
        }
 
-       private static string toExePathWithin(string s)
+       internal static string toExePathWithin(string s)
        {
            string basePath = Path.GetFullPath(string.IsNullOrEmpty(exePath) ? "." : exePath);
            string fullPath = Path.GetFullPath(Path.Combine(basePath, s));
@@ -705,6 +705,19 @@ namespace dcjhelper
             localSaveMD5Map = Hashtable.Synchronized(new Hashtable());
             try
             {
+                if (File.Exists(toExePath(MD5FILE_NAME)))
+                {
+                    loadCrcListFile(toExePath(MD5FILE_NAME), localSaveMD5Map);
+                }
+            }
+            catch (Exception e)
+            {
+                localSaveMD5Map.Clear();
+
+                addComLog("!!本地版本包解析错误:" + e.Message, true);
+            }
+            try
+            {
                 if (data != null && data.Length > 0)
                 {
                     loadCrcListByte(data, serverMD5Map);
@@ -751,6 +764,28 @@ namespace dcjhelper
 
                 if (zipStream != null)
                     zipStream.Close();
+            }
+        }
+        /// <summary>
+        /// 保存MD5列表 格式同loadmCrcListStream：键长度(1字节)|键(UTF8)|值(4字节)
+        /// </summary>
+        internal static void saveCrcListFile(String outFile, Hashtable table)
+        {
+            lock (table.SyncRoot)
+            {
+                String tmpFile = outFile + ".tmp";
+                using (FileStream fs = new FileStream(tmpFile, FileMode.Create))
+                {
+                    foreach (DictionaryEntry entry in table)
+                    {
+                        byte[] key = Encoding.UTF8.GetBytes((String)entry.Key);
+                        fs.WriteByte((byte)key.Length);
+                        fs.Write(key, 0, key.Length);
+                        fs.Write(BitConverter.GetBytes((uint)entry.Value), 0, 4);
+                    }
+                }
+                compressFile(tmpFile, outFile);
+                File.Delete(tmpFile);
             }
         }
         private static void loadmCrcListStream(ZInputStream inZStream,Hashtable table)
