@@ -44,9 +44,8 @@ namespace dcjhelper
             {
                 bufferPos = 0;
                 bufferLen = inflater.Read(buffer, 0, buffer.Length);
-                if (bufferLen <= 0)
+                if (bufferLen == 0)
                 {
-                    bufferLen = 0;
                     return -1;
                 }
             }
