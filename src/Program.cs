@@ -34,6 +34,7 @@ namespace dcjhelper
 
        //工作连接数
        private static object runCount = 0;
+       private static object runCountLock = new object();
        public static object isMD5Loadde = false;
        public static double ExitCheckTime = 15000; // 15*1000  超过15000ms就关
         //15秒后自动退出 
@@ -181,7 +182,7 @@ namespace dcjhelper
         }
          public static  void checkExitTime_Elapsed(object source, System.Timers.ElapsedEventArgs e)
         {
-            lock (runCount)
+            lock (runCountLock)
             {
 
                 if ((int)runCount <= 0)
@@ -279,7 +280,7 @@ namespace dcjhelper
             foreach (Process p in arrayProcess)
             if (p.Id != process.Id &&
             System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == 
-            process.MainModule.FileName) 
+            p.MainModule.FileName) 
             {
                 return false ;
 
@@ -328,14 +329,20 @@ namespace dcjhelper
                 }
                 if (myClientSocket != null)
                 {
+                    try
+                    {
+                        int numBytes = myClientSocket.Receive(buffer);
 
-                    int numBytes = myClientSocket.Receive(buffer);
+                        string connString = Encoding.UTF8.GetString(buffer, 0, numBytes);
 
-                    string connString = Encoding.UTF8.GetString(buffer, 0, numBytes);
-
-                    SendCrossdomain(myClientSocket);
-                    Console.WriteLine("843发送安全文件{0}！", myClientSocket.RemoteEndPoint);
-                    OutputDebugLog("843发送安全文件");
+                        SendCrossdomain(myClientSocket);
+                        Console.WriteLine("843发送安全文件{0}！", myClientSocket.RemoteEndPoint);
+                        OutputDebugLog("843发送安全文件");
+                    }
+                    catch (Exception e)
+                    {
+                        OutputDebugLog("843发送安全文件 错误" + e.Message);
+                    }
                     myClientSocket.Close();
                 }
             }
@@ -381,14 +388,20 @@ namespace dcjhelper
                 }
                 if (myClientSocket != null)
                 {
+                    try
+                    {
+                        int numBytes = myClientSocket.Receive(buffer);
 
-                    int numBytes = myClientSocket.Receive(buffer);
+                        string connString = Encoding.UTF8.GetString(buffer, 0, numBytes);
 
-                    string connString = Encoding.UTF8.GetString(buffer, 0, numBytes);
-
-                    SendCrossdomain(myClientSocket);
-                    Console.WriteLine("发送安全文件{0}！", myClientSocket.RemoteEndPoint);
-                    OutputDebugLog("发送安全文件");
+                        SendCrossdomain(myClientSocket);
+                        Console.WriteLine("发送安全文件{0}！", myClientSocket.RemoteEndPoint);
+                        OutputDebugLog("发送安全文件");
+                    }
+                    catch (Exception e)
+                    {
+                        OutputDebugLog("发送安全文件 错误" + e.Message);
+                    }
                     myClientSocket.Close();
                 }
             }
@@ -443,7 +456,7 @@ namespace dcjhelper
         /// <param name="myClientSocket"></param>
         private static void SendCrossdomain(Socket myClientSocket)
         {
-            string Cross_XML = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"*\"/></cross-domain-policy>";
+            string Cross_XML = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"" + myProt + "\"/></cross-domain-policy>";
             if (myClientSocket != null)
             {
                 byte[] buffer = Encoding.UTF8.GetBytes(Cross_XML);
@@ -487,7 +500,7 @@ namespace dcjhelper
         /// <param name="clientSocket"></param>
         private static void ReceiveMessage(object clientSocket)
         {
-            lock (runCount)
+            lock (runCountLock)
             {
                 runCount = (int)runCount + 1;
                 addComLog("~~~~~~~~~~~~~~~~~~~~~新连接 当前 runCount:" + runCount);
@@ -526,7 +539,7 @@ namespace dcjhelper
                 try
                 {
                     //receiveSize返回新收到的数据大小
-                    int receiveSize = myClientSocket.Receive(buffer, packetSize - receivedPacketSize, SocketFlags.None);//packetSize-receivedPacketSize表示需要接收的数据长度
+                    int receiveSize = myClientSocket.Receive(buffer, receivedPacketSize, packetSize - receivedPacketSize, SocketFlags.None);//packetSize-receivedPacketSize表示需要接收的数据长度
                     if (buffer[0] == '<' && buffer[1] == 'p' && buffer[2] == 'o' && buffer[3] == 'l' &&!hasReceivePolicy)
                     {
                         addComLog("主socket发送安全策略文件" + s);
@@ -546,15 +559,18 @@ namespace dcjhelper
                     if (receiveSize == 0)
                     {
                         addComLog("客户端断开连接 "+s);
+                        myClientSocket.Close();
                         break;
                     }
 
                     //消息头部为四字节整数类型, 用来标识 需要接收消息的长度
-                    if (packetSize == 4)
+                    if (packetSize == 4 && receivedPacketSize == 4)
                     {
                         //得到需要接收字节数 存储在 packetSize 变量中
                         packetSize = System.BitConverter.ToInt32(buffer, 0);//从buffer中得到包长度
                         receivedPacketSize = 0;
+                        if (packetSize > buffer.Length)
+                            buffer = new Byte[packetSize];
                         continue;
                     }
 
@@ -563,11 +579,12 @@ namespace dcjhelper
                         continue;
 
                     //重置数据包大小与当前已接收数据大小 目的是为了 接收下一个数据包
+                    int cmdSize = packetSize;
                     packetSize = 4;
                     receivedPacketSize = 0;
 
                     //接收的消息
-                    String cmd = System.Text.Encoding.UTF8.GetString(buffer, 0, receiveSize);
+                    String cmd = System.Text.Encoding.UTF8.GetString(buffer, 0, cmdSize);
                     string[] cmds = cmd.Split(new char[] { ',' });
                     if (cmds[0] == CMD_GETFILE && cmds.Length == 3)
                     {
@@ -643,7 +660,7 @@ namespace dcjhelper
                 }
             }
 
-            lock (runCount)
+            lock (runCountLock)
             {
 
                     runCount = (int)runCount - 1;
@@ -659,7 +676,7 @@ namespace dcjhelper
         private void DeleteFiles(string dir)
         {
             DirectoryInfo parentFile = new DirectoryInfo(dir);
-            if (parentFile.GetDirectories().Length == 0 && parentFile.GetFiles().Length == 0) return;
+            if (parentFile.GetDirectories().Length == 0 && parentFile.GetFiles().Length == 0) { parentFile.Delete(); return; }
 
             foreach (DirectoryInfo f in parentFile.GetDirectories())
             {
@@ -839,9 +856,9 @@ namespace dcjhelper
         }
         private static void compressFile(string inFile,string outFile)
         {
+            FileStream fs2 = new FileStream(inFile, FileMode.Open);
             FileStream fs = new FileStream(outFile, FileMode.Create);
             ZOutputStream outStream = new ZOutputStream(fs,-1);
-            FileStream fs2 = new FileStream(inFile, FileMode.Open);
 
             try
             {

@@ -24,6 +24,11 @@ namespace dcjhelper.Tests
         {
             using (Helper h = new Helper())
             {
+                // 发送前就复位的连接不影响后面的策略请求
+                using (Socket s = h.Connect(h.SecurityPort))
+                {
+                    s.LingerState = new LingerOption(true, 0);
+                }
                 String xml;
                 using (Socket s = h.Connect(h.SecurityPort))
                 {
@@ -31,7 +36,7 @@ namespace dcjhelper.Tests
                     xml = ReceiveText(s, null);
                 }
                 Assert.StartsWith("<?xml", xml);
-                Assert.Contains("<allow-access-from domain=\"*\" to-ports=\"*\"/></cross-domain-policy>", xml);
+                Assert.Contains("<allow-access-from domain=\"*\" to-ports=\"" + h.Port + "\"/></cross-domain-policy>", xml);
 
                 using (Socket s = h.Connect(h.Port))
                 {
@@ -145,9 +150,38 @@ namespace dcjhelper.Tests
             }
         }
 
+        [Fact]
+        public void GetfileCommandSplitAcrossReadsOrLongerThan1024IsRead()
+        {
+            using (WebServer web = new WebServer())
+            using (Helper h = new Helper())
+            using (Socket s = h.Connect(h.Port))
+            {
+                web.Files["/res/a.txt"] = Encoding.UTF8.GetBytes("A1");
+
+                byte[] body = Encoding.UTF8.GetBytes("getfile," + web.Url + "res/a.txt,res/a.txt");
+                s.Send(BitConverter.GetBytes(body.Length));
+                s.Send(body, 0, 10, SocketFlags.None);
+                Thread.Sleep(300);
+                s.Send(body, 10, body.Length - 10, SocketFlags.None);
+                Assert.Equal("A1", Reply(s));
+
+                Send(s, "getfile," + web.Url + "res/a.txt?" + new String('x', 1100) + ",res/a.txt");
+                Assert.Equal("A1", Reply(s));
+            }
+        }
+
         static String GetFile(Socket s, WebServer web, String name)
         {
             Send(s, "getfile," + web.Url + name + "," + name);
+            return Reply(s);
+        }
+
+        /// <summary>
+        /// getfile 的回复：数据长度(4字节)|数据
+        /// </summary>
+        static String Reply(Socket s)
+        {
             int length = BitConverter.ToInt32(ReceiveBytes(s, 4), 0);
             return Encoding.UTF8.GetString(ReceiveBytes(s, length));
         }
@@ -322,6 +356,7 @@ namespace dcjhelper.Tests
             public readonly ConcurrentDictionary<String, int> Requests = new ConcurrentDictionary<String, int>();
             public readonly String Url = "http://127.0.0.1:" + FreePort() + "/";
             readonly HttpListener listener = new HttpListener();
+            volatile bool stopped;
 
             public WebServer()
             {
@@ -351,13 +386,14 @@ namespace dcjhelper.Tests
                         c.Response.Close();
                     }
                 }
-                catch (Exception) when (!listener.IsListening)
+                catch (Exception) when (stopped)
                 {
                 }
             }
 
             public void Dispose()
             {
+                stopped = true;
                 listener.Close();
             }
         }
