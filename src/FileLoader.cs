@@ -27,7 +27,7 @@ namespace dcjhelper
         {
             String localPath = Program.toExePathWithin(fileName);
             object serverValue = null;
-            if ((Boolean)Program.isMD5Loadde)
+            if ((Boolean)Program.isMD5Loaded)
             {
                 serverValue = Program.serverMD5Map[fileName];
             }

@@ -23,9 +23,9 @@ namespace dcjhelper
        private static string CMD_DELETEPATH = "delpath"; //删除目录
 
        //本机工作端口
-       private static int myProt = -1;
+       private static int myPort = -1;
        //本机安全策略工作端口
-       private static int securityProt = -1;
+       private static int securityPort = -1;
 
        private static Socket serverSocket;
        private static Socket securitySocket;
@@ -35,7 +35,7 @@ namespace dcjhelper
        //工作连接数
        private static object runCount = 0;
        private static object runCountLock = new object();
-       public static object isMD5Loadde = false;
+       public static object isMD5Loaded = false;
        public static double ExitCheckTime = 15000; // 15*1000  超过15000ms就关
         //15秒后自动退出 
        private static System.Timers.Timer checkExitTime = new System.Timers.Timer(ExitCheckTime);
@@ -81,8 +81,8 @@ namespace dcjhelper
         {
             exePath = System.Windows.Forms.Application.StartupPath;
 
-            myProt = 8484 + (int)curGameType;
-            securityProt = 8585 + (int)curGameType;
+            myPort = 8484 + (int)curGameType;
+            securityPort = 8585 + (int)curGameType;
             System.Net.ServicePointManager.DefaultConnectionLimit = 512;
 
                     try
@@ -97,8 +97,8 @@ namespace dcjhelper
                     System.Net.WebRequest.DefaultWebProxy = null ;
             if (args != null && args.Length >= 2)
             {
-                myProt = int.Parse(args[0]);
-                securityProt = int.Parse(args[1]);
+                myPort = int.Parse(args[0]);
+                securityPort = int.Parse(args[1]);
             }
             Console.WriteLine( "游戏帮手v0.41" );
 
@@ -133,7 +133,7 @@ namespace dcjhelper
             try
             {
                 securitySocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                IPEndPoint ipEndPoint3 = new IPEndPoint(ipAddress, securityProt);
+                IPEndPoint ipEndPoint3 = new IPEndPoint(ipAddress, securityPort);
                 securitySocket.Bind(ipEndPoint3);
                 securitySocket.Listen(10);
                 securityThread = new Thread(new ThreadStart(ListenSecurityConnect));
@@ -146,7 +146,7 @@ namespace dcjhelper
             {
                 OutputDebugLog("启动安全策略监听失败" + e.Message);
                 Console.WriteLine("启动安全策略监听失败 {0}", e.Message);
-                exitProgress();
+                exitProcess();
 
                 return;
             }
@@ -154,7 +154,7 @@ namespace dcjhelper
             try
             {
                 serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, myProt);
+                IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, myPort);
                 serverSocket.Bind(ipEndPoint);
                 serverSocket.Listen(255);
                 OutputDebugLog("启动监听成功");
@@ -167,7 +167,7 @@ namespace dcjhelper
                 OutputDebugLog("启动监听失败" + e.Message);
 
                 Console.WriteLine("启动监听失败 {0}", e.Message);
-                exitProgress();
+                exitProcess();
                 return;
 
             }
@@ -188,7 +188,7 @@ namespace dcjhelper
                 if ((int)runCount <= 0)
                 {
                     addComLog("[][]结束计时结束程序 runCount:" + runCount);
-                    exitProgress();
+                    exitProcess();
                 }
                 else
                 {
@@ -203,7 +203,7 @@ namespace dcjhelper
             }
 
         }
-         private static void exitProgress()
+         private static void exitProcess()
          {
              //停止主线程
              lock (endflag)
@@ -456,7 +456,7 @@ namespace dcjhelper
         /// <param name="myClientSocket"></param>
         private static void SendCrossdomain(Socket myClientSocket)
         {
-            string Cross_XML = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"" + myProt + "\"/></cross-domain-policy>";
+            string Cross_XML = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"" + myPort + "\"/></cross-domain-policy>";
             if (myClientSocket != null)
             {
                 byte[] buffer = Encoding.UTF8.GetBytes(Cross_XML);
@@ -748,9 +748,9 @@ namespace dcjhelper
  
                 addComLog("!!服务器版本包解析错误:" + e.Message,true);
             }
-            lock (isMD5Loadde)
+            lock (isMD5Loaded)
             {
-                isMD5Loadde = true;
+                isMD5Loaded = true;
             }
 
             addComLog("!!加载版本包完成.");
@@ -761,7 +761,7 @@ namespace dcjhelper
             stream.Write(data, 0, data.Length);
             stream.Position = 0;
             ZInputStream zipStream = new ZInputStream(stream);
-            loadmCrcListStream(zipStream, table);
+            loadCrcListStream(zipStream, table);
             zipStream.Close();
 
         }
@@ -773,7 +773,7 @@ namespace dcjhelper
                 FileStream inputStream = File.Open(inFile, FileMode.Open, FileAccess.Read);
                 zipStream = new ZInputStream(inputStream);
 
-                loadmCrcListStream(zipStream, table);
+                loadCrcListStream(zipStream, table);
 
             }
             finally
@@ -784,7 +784,7 @@ namespace dcjhelper
             }
         }
         /// <summary>
-        /// 保存MD5列表 格式同loadmCrcListStream：键长度(1字节)|键(UTF8)|值(4字节)
+        /// 保存MD5列表 格式同loadCrcListStream：键长度(1字节)|键(UTF8)|值(4字节)
         /// </summary>
         internal static void saveCrcListFile(String outFile, Hashtable table)
         {
@@ -805,7 +805,7 @@ namespace dcjhelper
                 File.Delete(tmpFile);
             }
         }
-        private static void loadmCrcListStream(ZInputStream inZStream,Hashtable table)
+        private static void loadCrcListStream(ZInputStream inZStream,Hashtable table)
         {
             table.Clear();
             int b;
