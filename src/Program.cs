@@ -49,7 +49,7 @@ namespace dcjhelper
        /// </summary>
        public static Hashtable serverMD5Map;
 
-       private static object endflag = (object)false;//运行状态
+       private static object endflag = false;//运行状态
        public static Thread myThread = null;
        public static Thread securityThread = null;
        public static Thread security843Thread = null;
@@ -331,9 +331,7 @@ namespace dcjhelper
                 {
                     try
                     {
-                        int numBytes = myClientSocket.Receive(buffer);
-
-                        string connString = Encoding.UTF8.GetString(buffer, 0, numBytes);
+                        myClientSocket.Receive(buffer);
 
                         SendCrossdomain(myClientSocket);
                         Console.WriteLine("843发送安全文件{0}！", myClientSocket.RemoteEndPoint);
@@ -390,9 +388,7 @@ namespace dcjhelper
                 {
                     try
                     {
-                        int numBytes = myClientSocket.Receive(buffer);
-
-                        string connString = Encoding.UTF8.GetString(buffer, 0, numBytes);
+                        myClientSocket.Receive(buffer);
 
                         SendCrossdomain(myClientSocket);
                         Console.WriteLine("发送安全文件{0}！", myClientSocket.RemoteEndPoint);
@@ -848,7 +844,7 @@ namespace dcjhelper
         {
             byte[] buffer = new byte[2000];
             int len;
-            while ((len = input.Read(buffer, 0, 2000)) > 0)
+            while ((len = input.Read(buffer, 0, buffer.Length)) > 0)
             {
                 output.Write(buffer, 0, len);
             }
